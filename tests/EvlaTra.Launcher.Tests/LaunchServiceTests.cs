@@ -14,7 +14,7 @@ public class LaunchServiceTests
 {
     // The stand-in client's PE header sits at offset 64 and the FPS store follows it.
     private const int PeOffset = 64;
-    private const int FpsValueOffset = PeOffset + 24 + 3;
+    internal const int FpsValueOffset = PeOffset + 24 + 3;
 
     /// <summary>
     /// A shell script that leaves a marker beside itself, padded so that it also reads as a
