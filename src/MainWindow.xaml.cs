@@ -18,16 +18,16 @@ namespace EvlaTra.Launcher
 {
     public partial class MainWindow : Window
     {
-        private readonly LauncherConfig cfg;
+        private readonly LauncherConfig _cfg;
         private CancellationTokenSource? _infoCts;
 
         public MainWindow()
         {
             InitializeComponent();
 
-            cfg = JsonUtil.LoadOrCreate();
+            _cfg = JsonUtil.LoadOrCreate();
             JoinServersFile(removeDeleted: false);
-            SelectServer(cfg.SelectedServerId);
+            SelectServer(_cfg.SelectedServerId);
         }
 
         private ServerEntry? Selected => ServerCombo.SelectedItem as ServerEntry;
@@ -35,7 +35,7 @@ namespace EvlaTra.Launcher
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ApplyResolvedBackground();
-            AppearanceService.ApplyTheme(cfg, cfg.SelectedServerId);
+            AppearanceService.ApplyTheme(_cfg, _cfg.SelectedServerId);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace EvlaTra.Launcher
         /// </summary>
         public void ApplyResolvedBackground()
         {
-            var path = BackgroundResolver.GetEffectiveBackgroundPath(cfg, cfg.SelectedServerId);
+            var path = BackgroundResolver.GetEffectiveBackgroundPath(_cfg, _cfg.SelectedServerId);
             try
             {
                 if (string.IsNullOrEmpty(path)) { BackgroundImage.Source = null; return; }
@@ -75,10 +75,10 @@ namespace EvlaTra.Launcher
 
             foreach (var entry in file)
             {
-                var i = cfg.Servers.FindIndex(s => string.Equals(s.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
-                if (i < 0) { cfg.Servers.Add(entry); continue; }
+                var i = _cfg.Servers.FindIndex(s => string.Equals(s.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
+                if (i < 0) { _cfg.Servers.Add(entry); continue; }
 
-                var old = cfg.Servers[i];
+                var old = _cfg.Servers[i];
                 if (IsTalon(entry))
                 {
                     entry.InstallDir = old.InstallDir;
@@ -86,14 +86,14 @@ namespace EvlaTra.Launcher
                     entry.RememberMe = old.RememberMe;
                     entry.LastScanUtc = old.LastScanUtc;
                 }
-                cfg.Servers[i] = entry;
+                _cfg.Servers[i] = entry;
             }
 
             if (removeDeleted)
-                cfg.Servers.RemoveAll(s => !IsTalon(s) &&
+                _cfg.Servers.RemoveAll(s => !IsTalon(s) &&
                     !file.Any(f => string.Equals(f.Id, s.Id, StringComparison.OrdinalIgnoreCase)));
 
-            JsonUtil.Save(cfg);
+            JsonUtil.Save(_cfg);
         }
 
         private static bool IsTalon(ServerEntry s) =>
@@ -102,18 +102,18 @@ namespace EvlaTra.Launcher
         private void SelectServer(string? id)
         {
             ServerCombo.ItemsSource = null;
-            ServerCombo.ItemsSource = cfg.Servers;
+            ServerCombo.ItemsSource = _cfg.Servers;
             ServerCombo.SelectedItem =
-                cfg.Servers.FirstOrDefault(s => string.Equals(s.Id, id, StringComparison.OrdinalIgnoreCase))
-                ?? cfg.Servers.FirstOrDefault();
+                _cfg.Servers.FirstOrDefault(s => string.Equals(s.Id, id, StringComparison.OrdinalIgnoreCase))
+                ?? _cfg.Servers.FirstOrDefault();
         }
 
         private async void ServerCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (Selected is not ServerEntry s) return;
 
-            cfg.SelectedServerId = s.Id;
-            JsonUtil.Save(cfg);
+            _cfg.SelectedServerId = s.Id;
+            JsonUtil.Save(_cfg);
 
             InstallDirBox.Text = s.InstallDir ?? string.Empty;
             UsernameBox.Text = s.SavedUsername ?? string.Empty;
@@ -122,7 +122,7 @@ namespace EvlaTra.Launcher
                 button.IsEnabled = !string.IsNullOrWhiteSpace(url);
 
             ApplyResolvedBackground();
-            AppearanceService.ApplyTheme(cfg, s.Id);
+            AppearanceService.ApplyTheme(_cfg, s.Id);
             await RefreshServerInfoAsync(s);
         }
 
@@ -173,7 +173,7 @@ namespace EvlaTra.Launcher
         {
             if (Selected is not ServerEntry s || string.Equals(s.InstallDir ?? "", dir.Trim())) return;
             s.InstallDir = dir;
-            JsonUtil.Save(cfg);
+            JsonUtil.Save(_cfg);
             await RefreshServerInfoAsync(s);
         }
 
@@ -184,7 +184,7 @@ namespace EvlaTra.Launcher
 
             s.RememberMe = RememberMeChk.IsChecked == true;
             s.SavedUsername = s.RememberMe ? UsernameBox.Text : null;
-            JsonUtil.Save(cfg);
+            JsonUtil.Save(_cfg);
 
             await RunBusyAsync("Launch", () =>
                 LaunchService.LaunchAsync(s, UsernameBox.Text, PasswordBox.Password, p => ShowProgress(p.Percent, p.Message)));
@@ -199,7 +199,7 @@ namespace EvlaTra.Launcher
             {
                 await FullScanService.RunAsync(s, p => ShowProgress(p.Percent, p.Message));
                 // The scan sets LastScanUtc.
-                JsonUtil.Save(cfg);
+                JsonUtil.Save(_cfg);
             });
         }
 
@@ -239,17 +239,17 @@ namespace EvlaTra.Launcher
             ClickSound();
             if (Selected is not ServerEntry s) return;
 
-            var dlg = new ServerSettingsWindow(s, cfg.Servers) { Owner = this };
+            var dlg = new ServerSettingsWindow(s, _cfg.Servers) { Owner = this };
             if (dlg.ShowDialog() != true) return;
 
             JoinServersFile(removeDeleted: true);
-            SelectServer(dlg.SelectedServerIdAfterClose ?? cfg.SelectedServerId);
+            SelectServer(dlg.SelectedServerIdAfterClose ?? _cfg.SelectedServerId);
         }
 
         private void Backgrounds_Click(object sender, RoutedEventArgs e)
         {
             ClickSound();
-            new BackgroundsWindow(cfg, cfg.SelectedServerId) { Owner = this }.ShowDialog();
+            new BackgroundsWindow(_cfg, _cfg.SelectedServerId) { Owner = this }.ShowDialog();
         }
 
         private (Button Button, string? Url)[] Links(ServerEntry? s) => new[]
@@ -275,7 +275,7 @@ namespace EvlaTra.Launcher
 
         private void ClickSound(bool play = false)
         {
-            if (!cfg.Ui.LauncherClickSoundsEnabled) return;
+            if (!_cfg.Ui.LauncherClickSoundsEnabled) return;
             if (play) SoundService.PlayPlay();
             else SoundService.PlayClick();
         }
