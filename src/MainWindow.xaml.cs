@@ -79,7 +79,7 @@ namespace EvlaTra.Launcher
                 if (i < 0) { _cfg.Servers.Add(entry); continue; }
 
                 var old = _cfg.Servers[i];
-                if (IsTalon(entry))
+                if (ServersBootstrap.IsPrebaked(entry))
                 {
                     entry.InstallDir = old.InstallDir;
                     entry.SavedUsername = old.SavedUsername;
@@ -90,14 +90,11 @@ namespace EvlaTra.Launcher
             }
 
             if (removeDeleted)
-                _cfg.Servers.RemoveAll(s => !IsTalon(s) &&
+                _cfg.Servers.RemoveAll(s => !ServersBootstrap.IsPrebaked(s) &&
                     !file.Any(f => string.Equals(f.Id, s.Id, StringComparison.OrdinalIgnoreCase)));
 
             JsonUtil.Save(_cfg);
         }
-
-        private static bool IsTalon(ServerEntry s) =>
-            (s.Id ?? string.Empty).Trim().StartsWith("talon-", StringComparison.OrdinalIgnoreCase);
 
         private void SelectServer(string? id)
         {
