@@ -205,7 +205,13 @@ public class UiConfig
         public int LoginPort { get; set; } = 44453;
 
         // Which .cfg files get updated with loginServerAddress0 + loginServerPort0
-        public List<string> LoginCfgFiles { get; set; } = new();
+        // A list set from outside, by JSON or an editor, is user-owned until it is emptied.
+        private List<string> _loginCfgFiles = new();
+        public List<string> LoginCfgFiles
+        {
+            get => _loginCfgFiles;
+            set { _loginCfgFiles = value; _loginListIsAuto = false; }
+        }
         private bool _loginListIsAuto = true;
 
         public bool FullScanEnabled { get; set; } = true;
@@ -297,8 +303,8 @@ public class UiConfig
                 _exeName = DefaultExeForType(_type);
             }
 
-            // This call fixes _loginListIsAuto: the flag starts true, so if it is still true here,
-            // a saved custom list is replaced by the type default.
+            // An automatic or blank list is refilled with the type default; a list set from
+            // outside stays.
             MaybeApplyDefaultLoginCfgFiles();
 
             WebsiteUrl = NormalizeUrl(WebsiteUrl);

@@ -27,7 +27,9 @@ public static class FpsService
     /// </summary>
     public static bool PatchFpsLimitPreCu(string exePath, float fps = 144f)
     {
-        if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath))
+        // A cap outside the range FindPatchSite accepts would leave the store unrecognisable, so
+        // later patches could not find it again.
+        if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath) || !(fps >= 1.0f && fps <= 300.0f))
         {
             return false;
         }

@@ -292,6 +292,9 @@ namespace EvlaTra.Launcher.Services
             try
             {
                 var rootFull = Path.GetFullPath(root);
+                // The root is compared with its trailing separator, so a sibling folder whose
+                // name merely starts with the install folder's name does not pass.
+                if (!Path.EndsInDirectorySeparator(rootFull)) rootFull += Path.DirectorySeparatorChar;
                 var combined = Path.GetFullPath(Path.Combine(rootFull, relative));
                 // Rejects any combined path that does not begin with the install root, so a
                 // manifest entry cannot write outside the game folder.
@@ -652,7 +655,9 @@ namespace EvlaTra.Launcher.Services
                     await DownloadToFileOnceAsync(url, destPath, onProgress, ct).ConfigureAwait(false);
                     return;
                 }
-                catch (OperationCanceledException) { throw; }
+                // Only the caller's cancellation stops the retries; the client's own timeout
+                // also throws OperationCanceledException and counts as a failed attempt.
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     last = ex;
@@ -769,7 +774,7 @@ namespace EvlaTra.Launcher.Services
                     resp.EnsureSuccessStatusCode();
                     return await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     last = ex;

@@ -22,6 +22,9 @@ public class ClientFileTests
         // Already at the value: nothing is written and no second copy is made.
         Assert.True(FpsService.PatchFpsLimitPreCu(exe, 144f));
         Assert.Equal(2, Directory.GetFiles(Path.GetDirectoryName(exe)!, "SWGEmu.exe.bak_fps_*").Length);
+        // A cap the store cannot hold is refused, so the client stays patchable.
+        Assert.False(FpsService.PatchFpsLimitPreCu(exe, 500f));
+        Assert.True(FpsService.LooksLikePreCuFpsPatchable(exe));
 
         Assert.True(FpsService.RestoreLatestBackup(exe));
         Assert.Equal(original, File.ReadAllBytes(exe));

@@ -32,8 +32,11 @@ public class FullScanServiceTests
         http.Files["data/a.pak"] = Encoding.UTF8.GetBytes("pak");
         http.Files["b.txt"] = Encoding.UTF8.GetBytes("fresh");
         http.Files["c.bin"] = Encoding.UTF8.GetBytes("12345678");
+        // A path that climbs out into a sibling folder whose name starts with the install folder's.
+        var sibling = dir + "-x";
+        var escape = "....//" + Path.GetFileName(sibling) + "/evil.txt";
         http.Files["required-files.json"] = Encoding.UTF8.GetBytes(
-            $$"""{ "files": [ { "path": "data/a.pak", "md5": "{{Md5("pak")}}" }, { "path": "b.txt", "md5": "{{Md5("fresh")}}" }, { "path": "c.bin", "size": 8 } ] }""");
+            $$"""{ "files": [ { "path": "data/a.pak", "md5": "{{Md5("pak")}}" }, { "path": "b.txt", "md5": "{{Md5("fresh")}}" }, { "path": "c.bin", "size": 8 }, { "path": "{{escape}}", "url": "{{http.BaseUrl}}b.txt" } ] }""");
         var server = Server(dir, http.BaseUrl + "required-files.json");
 
         var before = await FullScanService.EvaluateAsync(server);
@@ -47,6 +50,7 @@ public class FullScanServiceTests
         Assert.Equal("fresh", File.ReadAllText(Path.Combine(dir, "b.txt")));
         Assert.Contains("loginServerAddress0=127.0.0.1", File.ReadAllText(Path.Combine(dir, "swgemu_login.cfg")));
         Assert.NotNull(server.LastScanUtc);
+        Assert.False(Directory.Exists(sibling));
 
         var after = await FullScanService.EvaluateAsync(server);
         Assert.Equal(3, after.UpToDate);

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using EvlaTra.Launcher.Models;
 using Xunit;
 
@@ -28,6 +29,10 @@ public class ServerEntryTests
         var custom = new ServerEntry { ExeName = "MyClient.exe" };
         custom.Type = "NGE";
         Assert.Equal("MyClient.exe", custom.ExeName);
+
+        var saved = JsonSerializer.Deserialize<ServerEntry>("""{ "Type": "NGE", "LoginCfgFiles": [ "my.cfg" ] }""")!;
+        saved.Normalize();
+        Assert.Equal(new[] { "my.cfg" }, saved.LoginCfgFiles);
     }
 
     [Fact]
