@@ -17,6 +17,11 @@ namespace EvlaTra.Launcher
         public string? SelectedServerIdAfterClose { get; private set; }
 
         private readonly List<ServerEntry> _servers = new List<ServerEntry>();
+        /// <summary>
+        /// Set when servers.json exists but could not be read, so saving must not replace it with
+        /// the partial list.
+        /// </summary>
+        private bool _diskUnreadable;
 
         public ServerSettingsWindow(ServerEntry entry)
         {
@@ -140,13 +145,13 @@ namespace EvlaTra.Launcher
                 var path = ServersBootstrap.ServersPath;
                 if (File.Exists(path))
                 {
-                    // A missing, empty or unreadable file leaves the list empty; any parse error
-                    // is swallowed and the passed entry is still upserted.
+                    // A missing or empty file leaves the list empty; a read or parse error marks
+                    // the file unreadable and the passed entry is still upserted.
                     var disk = JsonSerializer.Deserialize<List<ServerEntry>>(File.ReadAllText(path)) ?? new List<ServerEntry>();
                     _servers.AddRange(disk);
                 }
             }
-            catch { }
+            catch { _diskUnreadable = true; }
 
             Upsert(single);
         }
@@ -384,8 +389,13 @@ namespace EvlaTra.Launcher
             SelectedServerIdAfterClose = (ServersList.SelectedItem as ServerEntry)?.Id;
 
             // Every server in the list is written, including ones added, duplicated or deleted in
-            // this session, whether or not the form was changed.
-            PersistServersToDisk(_servers);
+            // this session, whether or not the form was changed. A failed write keeps the window
+            // open, so the caller never takes the servers for saved.
+            if (_diskUnreadable || !PersistServersToDisk(_servers))
+            {
+                MessageBox.Show(this, "Could not save " + ServersBootstrap.ServersPath + ".", "Server Settings", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             // Setting DialogResult closes a modal window on its own; Close is also called for the
             // case where the window was not shown modally.
@@ -399,15 +409,16 @@ namespace EvlaTra.Launcher
             Close();
         }
 
-        private static void PersistServersToDisk(List<ServerEntry> list)
+        private static bool PersistServersToDisk(List<ServerEntry> list)
         {
             try
             {
                 var path = ServersBootstrap.ServersPath;
                 var json = JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(path, json);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>

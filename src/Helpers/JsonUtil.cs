@@ -71,8 +71,10 @@ public static class JsonUtil
                 }
             }
 
+            // The migration saves are best effort: a locked file must not make a valid config
+            // look corrupt.
             if (changed)
-                Save(cfg);
+                try { Save(cfg); } catch { }
 
 
             // Runs after the background migration save, so a config needing both changes is
@@ -88,7 +90,7 @@ public static class JsonUtil
                 // Any removal clears the selection, even when the selected server survived, so the
                 // user must pick again.
                 try { cfg.SelectedServerId = string.Empty; } catch { }
-                Save(cfg);
+                try { Save(cfg); } catch { }
             }
 
 
@@ -99,7 +101,7 @@ public static class JsonUtil
                 var seeded = SeedDefault();
                 cfg.Servers = seeded.Servers;
                 cfg.SelectedServerId = seeded.SelectedServerId;
-                Save(cfg);
+                try { Save(cfg); } catch { }
             }
 
             return cfg;

@@ -67,14 +67,13 @@ namespace EvlaTra.Launcher.Services
                 try { files.AddRange(Directory.EnumerateFiles(UserDir, "*", SearchOption.TopDirectoryOnly)); } catch { }
                 try { files.AddRange(Directory.EnumerateFiles(LegacyUserDir, "*", SearchOption.TopDirectoryOnly)); } catch { }
 
-                // Dedupe runs on full paths, so the same file name in both folders still appears
-                // twice after the names are taken.
+                // Dedupe runs on the names, so the same file name in both folders is listed once.
                 return files
-                    .Distinct(StringComparer.OrdinalIgnoreCase)
                     .Where(f => _exts.Contains(Path.GetExtension(f)))
                     .Select(Path.GetFileName)
                     .Where(n => !string.IsNullOrWhiteSpace(n))
                     .Select(n => n!)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray();
             }
             catch

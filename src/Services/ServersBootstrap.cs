@@ -67,11 +67,11 @@ public static class ServersBootstrap
 
             // The list is empty when neither the user file nor launcher.json yielded a Talon
             // profile, for example when launcher.json is missing. The hardcoded profiles are then
-            // written, PreCU first, and the sort above does not reorder them.
+            // written in the same NGE-first order.
             if (userServers.Count == 0)
             {
-                userServers.Add(CreateOfficialPreCuServer());
                 userServers.Add(CreateOfficialNgeServer());
+                userServers.Add(CreateOfficialPreCuServer());
             }
 
             // Written without a try of its own: if this throws, the outer catch leaves the old
@@ -236,7 +236,7 @@ public static class ServersBootstrap
         // Prefer Id, but don't allow a bare same-Name entry to overwrite a managed Talon server.
         var existing =
             list.FirstOrDefault(s => string.Equals(s.Id, incoming.Id, StringComparison.OrdinalIgnoreCase))
-            ?? list.FirstOrDefault(s => !string.IsNullOrWhiteSpace(s.Name) &&
+            ?? list.FirstOrDefault(s => !IsPrebaked(incoming) && !string.IsNullOrWhiteSpace(s.Name) &&
                                         string.Equals(s.Name, incoming.Name, StringComparison.OrdinalIgnoreCase));
 
         // Matched neither by Id nor by non-blank Name, so the shipped profile is added as-is.

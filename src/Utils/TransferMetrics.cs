@@ -23,10 +23,11 @@ namespace EvlaTra.Launcher.Utils
 
             while (_samples.Count > 0 && now - _samples.Peek().ms > WindowMs) _samples.Dequeue();
 
-            // The window starts at the oldest kept sample, so with one sample dt is 0 and is
-            // lifted to 1 ms.
+            // The window starts at the oldest kept sample. Its bytes arrived before that moment,
+            // so they are left out; with one sample the rate is 0 and dt is lifted to 1 ms.
             long bytes = 0; long t0 = _samples.Count > 0 ? _samples.Peek().ms : now;
             foreach (var s in _samples) bytes += s.bytes;
+            bytes -= _samples.Peek().bytes;
             var dt = Math.Max(1, now - t0);
             // Example: 8 MB received across 4000 ms gives 2,097,152 bytes per second.
             double bps = bytes * 1000.0 / dt;

@@ -53,11 +53,13 @@ namespace EvlaTra.Launcher.Views
                 if (ServerSelectCombo.SelectedItem is ComboBoxItem item && item.Tag is string id)
                 {
                     _activeServerId = id;
-                    // Setting IsChecked here raises Checked or Unchecked, which calls SaveRandom.
-                    // That writes the loaded value back for the new server and creates its entry
-                    // if missing.
+                    // Setting IsChecked here raises Checked or Unchecked, but SaveRandom skips a
+                    // value the server already resolves to, so browsing creates no entry.
                     RandomOnStartCheck.IsChecked = ResolveRandom(); // load per-server setting
                     PopulateTiles();
+                    // Both tabs write to _activeServerId, so the Appearance tab shows the same
+                    // server.
+                    AppearanceServerCombo.SelectedIndex = ServerSelectCombo.SelectedIndex;
                 }
             };
 
@@ -68,12 +70,14 @@ namespace EvlaTra.Launcher.Views
                 // selection from whichever scope the flag now picks.
                 SaveBackgroundApplyToAll(true);
                 ServerSelectCombo.IsEnabled = false;
+                RandomOnStartCheck.IsChecked = ResolveRandom();
                 PopulateTiles();
             };
             ApplyToAllCheckBox.Unchecked += (_, __) =>
             {
                 SaveBackgroundApplyToAll(false);
                 ServerSelectCombo.IsEnabled = true;
+                RandomOnStartCheck.IsChecked = ResolveRandom();
                 PopulateTiles();
             };
 
@@ -145,6 +149,8 @@ namespace EvlaTra.Launcher.Views
 
         private void SaveRandom(bool enabled)
         {
+            // A value the active scope already resolves to is only being shown, not changed.
+            if (enabled == ResolveRandom()) return;
             _cfg.Background ??= new BackgroundConfig();
             if (!_cfg.Background.ApplyToAll)
             {
@@ -183,7 +189,7 @@ namespace EvlaTra.Launcher.Views
 
         /// <summary>
         /// Choosing a picture explicitly turns random-on-start off in the same scope. Unchecking
-        /// the box raises SaveRandom, which saves once more.
+        /// the box raises SaveRandom, which finds the flag already off and saves nothing.
         /// </summary>
         private void SetSelectedBackground(string id, bool refreshTiles = true)
         {
@@ -273,7 +279,8 @@ namespace EvlaTra.Launcher.Views
                     _cfg.Background.Global.RandomOnStart = false;
                 }
 
-                RandomOnStartCheck.IsChecked = false;
+                // In per-server mode this shows the global value the server falls back to.
+                RandomOnStartCheck.IsChecked = ResolveRandom();
                 JsonUtil.Save(_cfg);
                 NotifyOwnerToApply();
                 PopulateTiles();
@@ -374,8 +381,9 @@ namespace EvlaTra.Launcher.Views
                             });
                     }
 
-                    // If we didn't find by path (rare), pick the newest file in the user set
-                    if (string.IsNullOrWhiteSpace(newId))
+                    // If we didn't find by path (rare), pick the newest file in the user set; a
+                    // failed copy selects nothing.
+                    if (string.IsNullOrWhiteSpace(newId) && copied)
                     {
                         newId = BackgroundResolver.EnumerateUsers()
                             .Select(u => new { Id = $"user:{u}", Path = BackgroundResolver.MapIdToPath($"user:{u}") })
@@ -470,11 +478,11 @@ namespace EvlaTra.Launcher.Views
             {
                 if (AppearanceServerCombo.SelectedItem is ComboBoxItem item && item.Tag is string id)
                 {
-                    // _activeServerId is shared with the Backgrounds tab. Picking a server here
-                    // changes which server the Backgrounds tab writes to, without updating
-                    // ServerSelectCombo.
+                    // _activeServerId is shared with the Backgrounds tab, so ServerSelectCombo is
+                    // moved to the same server and the Backgrounds tab shows where it writes.
                     _activeServerId = id;
                     LoadAppearanceIntoUi();
+                    ServerSelectCombo.SelectedIndex = AppearanceServerCombo.SelectedIndex;
                 }
             };
 
@@ -1013,7 +1021,9 @@ namespace EvlaTra.Launcher.Views
                     Margin = new Thickness(0, 4, 4, 0),
                     ToolTip = "Delete"
                 };
-                del.Click += (_, __) => DeleteBackgroundById(id);
+                // The click is marked handled so it does not bubble to the tile button and
+                // select the image being deleted.
+                del.Click += (_, args) => { args.Handled = true; DeleteBackgroundById(id); };
                 root.Children.Add(del);
             }
 
