@@ -62,7 +62,7 @@ namespace EvlaTra.Launcher
             return s.Id.Trim().ToLowerInvariant().StartsWith("talon-");
         }
 
-        private void BindListAndSelect(string idToSelect)
+        private void BindListAndSelect(string? idToSelect)
         {
             // Setting ItemsSource to null first forces the ListBox to re-read the plain List,
             // which raises no change notifications of its own.

@@ -417,7 +417,7 @@ public static class CfgService
                         string bak = cfgPath + ".bak";
                         if (!File.Exists(bak))
                         {
-                            string bakDir = Path.GetDirectoryName(bak);
+                            string? bakDir = Path.GetDirectoryName(bak);
                             if (!string.IsNullOrWhiteSpace(bakDir))
                                 Directory.CreateDirectory(bakDir);
 

@@ -109,7 +109,7 @@ namespace EvlaTra.Launcher.Services
 
         // ------------- Manifest parsing robust to JSON/CSV -------------
 
-        private static (string BaseUrl, List<ManifestItem> Items) ParseManifest(string text, string manifestUrl)
+        private static (string? BaseUrl, List<ManifestItem> Items) ParseManifest(string text, string manifestUrl)
         {
             // Try object-root { baseUrl, files[] }
             try

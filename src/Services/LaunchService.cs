@@ -104,7 +104,7 @@ public static class LaunchService
     /// An explicit ExeName wins. Otherwise "nge" anywhere in Type, or in Name when Type is null,
     /// picks the NGE client.
     /// </summary>
-    private static string? ResolveExeName(ServerEntry s)
+    private static string ResolveExeName(ServerEntry s)
     {
         if (!string.IsNullOrWhiteSpace(s.ExeName))
             return s.ExeName;

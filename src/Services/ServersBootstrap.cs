@@ -147,7 +147,7 @@ public static class ServersBootstrap
     /// A profile is "prebaked" when its trimmed Id starts with "talon-", case-insensitive. A null
     /// Id counts as empty and is not prebaked.
     /// </summary>
-    internal static bool IsPrebaked(ServerEntry? s) =>
+    internal static bool IsPrebaked(ServerEntry s) =>
         (s.Id ?? string.Empty).Trim().StartsWith("talon-", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace EvlaTra.Launcher.Views
     {
         private readonly LauncherConfig _cfg;
         private string _activeServerId;
-        private string _selectedId;
+        private string? _selectedId;
         private bool _suspendAppearanceSave;
 
         public BackgroundsWindow(LauncherConfig cfg, string activeServerId)
@@ -129,7 +129,7 @@ namespace EvlaTra.Launcher.Views
         /// This follows the same scope rule as ResolveRandom, so the selection highlight and the
         /// random flag always come from the same entry.
         /// </summary>
-        private string ReadSelectedFromConfig()
+        private string? ReadSelectedFromConfig()
         {
             if (!(_cfg.Background?.ApplyToAll ?? false) &&
                 _cfg.Background?.PerServer != null &&
@@ -326,7 +326,7 @@ namespace EvlaTra.Launcher.Views
 
                 // Copy into user folder (created 'on-demand' if missing)
                 bool copied = false;
-                string importedPath = null;
+                string? importedPath = null;
                 string userDir = GetResolverUserFolder();
 
                 try
@@ -364,7 +364,7 @@ namespace EvlaTra.Launcher.Views
                 try
                 {
                     // Prefer exact match by absolute path if we just copied
-                    string newId = null;
+                    string? newId = null;
                     // The new tile is found by comparing full paths without regard to case,
                     // because the resolver's ids need not match the file name.
                     if (!string.IsNullOrWhiteSpace(importedPath))
@@ -942,14 +942,14 @@ namespace EvlaTra.Launcher.Views
                 var p = t.GetProperty(name, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
                 if (p != null && p.PropertyType == typeof(string))
                 {
-                    try { var v = (string)p.GetValue(null); if (!string.IsNullOrWhiteSpace(v)) return v; } catch { }
+                    try { var v = (string?)p.GetValue(null); if (!string.IsNullOrWhiteSpace(v)) return v; } catch { }
                 }
 
                 // Or fields
                 var f = t.GetField(name, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
                 if (f != null && f.FieldType == typeof(string))
                 {
-                    try { var v = (string)f.GetValue(null); if (!string.IsNullOrWhiteSpace(v)) return v; } catch { }
+                    try { var v = (string?)f.GetValue(null); if (!string.IsNullOrWhiteSpace(v)) return v; } catch { }
                 }
             }
 
