@@ -222,7 +222,7 @@ namespace EvlaTra.Launcher
             if (int.TryParse(LoginPortBox.Text, out var port) && port > 0) e.LoginPort = port;
 
             // Canonical login-layer cfgs for the client type
-            e.LoginCfgFiles = DefaultLoginCfgFilesForType(e.Type) ?? new List<string>();
+            e.LoginCfgFiles = DefaultLoginCfgFilesForType(e.Type);
 
             // Optional mods
             e.ModsPath = string.IsNullOrWhiteSpace(ModsPathBox.Text) ? null : ModsPathBox.Text.Trim();

@@ -89,7 +89,7 @@ public static class JsonUtil
             {
                 // Any removal clears the selection, even when the selected server survived, so the
                 // user must pick again.
-                try { cfg.SelectedServerId = string.Empty; } catch { }
+                cfg.SelectedServerId = string.Empty;
                 try { Save(cfg); } catch { }
             }
 

@@ -203,9 +203,9 @@ namespace EvlaTra.Launcher.Services
         {
             if (depObj == null) yield break;
 
-            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(depObj); i++)
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
             {
-                var child = System.Windows.Media.VisualTreeHelper.GetChild(depObj, i);
+                var child = VisualTreeHelper.GetChild(depObj, i);
 
                 if (child is T t) yield return t;
 

@@ -265,8 +265,7 @@ namespace EvlaTra.Launcher.Services
                 }
 
                 // Use Uri's combiner but keep base path by using single relative segment
-                var combined = new Uri(bu, relFixed).ToString();
-                return combined;
+                return new Uri(bu, relFixed).ToString();
             }
             catch
             {
@@ -416,7 +415,7 @@ namespace EvlaTra.Launcher.Services
                 double startPct = (index - 1) * 100.0 / total;
                 // Each file owns an equal slice of the bar. With 4 files, file 2 moves from 25% to
                 // 50% as its download runs.
-                double rangePct = (1.0 * 100.0 / total);
+                double rangePct = 100.0 / total;
                 var stagedPath = localPath + ".new";
 
                 try
@@ -528,7 +527,7 @@ namespace EvlaTra.Launcher.Services
                 // exceed the sum of the counts.
                 if (string.IsNullOrWhiteSpace(norm)) continue;
 
-                var localPath = SafeCombineUnderRoot(installDir!, norm);
+                var localPath = SafeCombineUnderRoot(installDir, norm);
                 if (localPath == null) continue;
 
                 var prefix = $"{index}/{total}";
@@ -644,10 +643,9 @@ namespace EvlaTra.Launcher.Services
         private static async Task DownloadToFileWithRetryAsync(
             string url, string destPath, Action<long, long> onProgress, CancellationToken ct)
         {
-            const int maxAttempts = MaxRetries;
             Exception? last = null;
 
-            for (int attempt = 1; attempt <= maxAttempts; attempt++)
+            for (int attempt = 1; attempt <= MaxRetries; attempt++)
             {
                 ct.ThrowIfCancellationRequested();
                 try
@@ -661,18 +659,18 @@ namespace EvlaTra.Launcher.Services
                 catch (Exception ex)
                 {
                     last = ex;
-                    Log($"Download attempt {attempt}/{maxAttempts} failed for '{destPath}': {ex.GetType().Name} - {ex.Message}");
+                    Log($"Download attempt {attempt}/{MaxRetries} failed for '{destPath}': {ex.GetType().Name} - {ex.Message}");
                     // A failed attempt can leave a partial ".download" file. It is removed before
                     // the next try so FileMode.Create starts from an empty file.
                     try { var tmp = destPath + ".download"; if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                     // Backoff grows linearly: 350 ms after the first failure and 700 ms after the
                     // second. There is no wait after the last attempt, because the IOException
                     // below follows at once.
-                    if (attempt < maxAttempts) await SafeDelay(TimeSpan.FromMilliseconds(350 * attempt), ct).ConfigureAwait(false);
+                    if (attempt < MaxRetries) await SafeDelay(TimeSpan.FromMilliseconds(350 * attempt), ct).ConfigureAwait(false);
                 }
             }
 
-            throw new IOException($"Download failed after {maxAttempts} attempts", last);
+            throw new IOException($"Download failed after {MaxRetries} attempts", last);
         }
 
         private static async Task DownloadToFileOnceAsync(
@@ -762,10 +760,9 @@ namespace EvlaTra.Launcher.Services
 
         private static async Task<string> GetStringWithRetryAsync(string url, CancellationToken ct)
         {
-            const int maxAttempts = MaxRetries;
             Exception? last = null;
 
-            for (int attempt = 1; attempt <= maxAttempts; attempt++)
+            for (int attempt = 1; attempt <= MaxRetries; attempt++)
             {
                 ct.ThrowIfCancellationRequested();
                 try
@@ -778,12 +775,12 @@ namespace EvlaTra.Launcher.Services
                 catch (Exception ex)
                 {
                     last = ex;
-                    if (attempt < maxAttempts)
+                    if (attempt < MaxRetries)
                         await SafeDelay(TimeSpan.FromMilliseconds(250 * attempt), ct).ConfigureAwait(false);
                 }
             }
 
-            throw new IOException($"Manifest fetch failed after {maxAttempts} attempts", last);
+            throw new IOException($"Manifest fetch failed after {MaxRetries} attempts", last);
         }
 
         private static Task SafeDelay(TimeSpan delay, CancellationToken ct)

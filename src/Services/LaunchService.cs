@@ -215,8 +215,7 @@ public static class LaunchService
                 // Reads the flag back after patching and logs the real on-disk state, not the
                 // requested one.
                 bool was = PeUtil.IsLargeAddressAware(exePath);
-                var dataDir = Helpers.AppPaths.DataDir;
-                var logs = Path.Combine(dataDir, "logs");
+                var logs = Helpers.AppPaths.LogsDir;
                 try { Directory.CreateDirectory(logs); } catch { }
 
                 var logFile = Path.Combine(logs, "launcher.log");

@@ -17,9 +17,7 @@ public static class PeUtil
         int peHeaderOffset = r.ReadInt32();
         if (peHeaderOffset <= 0) throw new InvalidDataException("Invalid PE header (e_lfanew).");
 
-        fs.Position = peHeaderOffset + 4;
-        // Skips the 4-byte signature and 18 bytes of COFF header to reach Characteristics. The
-        // first assignment to Position is overwritten straight away.
+        // Skips the 4-byte signature and 18 bytes of COFF header to reach Characteristics.
         fs.Position = peHeaderOffset + 4 + 18;
         ushort characteristics = r.ReadUInt16();
         return (characteristics & IMAGE_FILE_LARGE_ADDRESS_AWARE) != 0;

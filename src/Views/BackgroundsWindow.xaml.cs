@@ -612,8 +612,7 @@ namespace EvlaTra.Launcher.Views
                     // legacy compat
                     if (!string.IsNullOrWhiteSpace(per.AccentColor))
                     {
-                        var t = ParseArgbHex(per.AccentColor);
-                        int A = t.a, R = t.r, G = t.g, B = t.b;
+                        var (A, R, G, B) = ParseArgbHex(per.AccentColor);
                         rgb01 = $"#{R:X2}{G:X2}{B:X2}";
                         accentA01 = A / 255.0;
                     }
