@@ -15,10 +15,9 @@ namespace EvlaTra.Launcher.Services
     public static class FullScanService
     {
         /// <summary>
-        /// Shared by the manifest fetch and the file downloads. It counts total attempts, not extra
-        /// retries.
+        /// Shared by the manifest fetch and the file downloads, counting the first try.
         /// </summary>
-        private const int MaxRetries = 3;
+        private const int MaxAttempts = 3;
 
         // ------------- Public progress models -------------
 
@@ -645,7 +644,7 @@ namespace EvlaTra.Launcher.Services
         {
             Exception? last = null;
 
-            for (int attempt = 1; attempt <= MaxRetries; attempt++)
+            for (int attempt = 1; attempt <= MaxAttempts; attempt++)
             {
                 ct.ThrowIfCancellationRequested();
                 try
@@ -659,18 +658,18 @@ namespace EvlaTra.Launcher.Services
                 catch (Exception ex)
                 {
                     last = ex;
-                    Log($"Download attempt {attempt}/{MaxRetries} failed for '{destPath}': {ex.GetType().Name} - {ex.Message}");
+                    Log($"Download attempt {attempt}/{MaxAttempts} failed for '{destPath}': {ex.GetType().Name} - {ex.Message}");
                     // A failed attempt can leave a partial ".download" file. It is removed before
                     // the next try so FileMode.Create starts from an empty file.
                     try { var tmp = destPath + ".download"; if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                     // Backoff grows linearly: 350 ms after the first failure and 700 ms after the
                     // second. There is no wait after the last attempt, because the IOException
                     // below follows at once.
-                    if (attempt < MaxRetries) await SafeDelay(TimeSpan.FromMilliseconds(350 * attempt), ct).ConfigureAwait(false);
+                    if (attempt < MaxAttempts) await SafeDelay(TimeSpan.FromMilliseconds(350 * attempt), ct).ConfigureAwait(false);
                 }
             }
 
-            throw new IOException($"Download failed after {MaxRetries} attempts", last);
+            throw new IOException($"Download failed after {MaxAttempts} attempts", last);
         }
 
         private static async Task DownloadToFileOnceAsync(
@@ -762,7 +761,7 @@ namespace EvlaTra.Launcher.Services
         {
             Exception? last = null;
 
-            for (int attempt = 1; attempt <= MaxRetries; attempt++)
+            for (int attempt = 1; attempt <= MaxAttempts; attempt++)
             {
                 ct.ThrowIfCancellationRequested();
                 try
@@ -775,12 +774,12 @@ namespace EvlaTra.Launcher.Services
                 catch (Exception ex)
                 {
                     last = ex;
-                    if (attempt < MaxRetries)
+                    if (attempt < MaxAttempts)
                         await SafeDelay(TimeSpan.FromMilliseconds(250 * attempt), ct).ConfigureAwait(false);
                 }
             }
 
-            throw new IOException($"Manifest fetch failed after {MaxRetries} attempts", last);
+            throw new IOException($"Manifest fetch failed after {MaxAttempts} attempts", last);
         }
 
         private static Task SafeDelay(TimeSpan delay, CancellationToken ct)

@@ -214,13 +214,13 @@ public static class LaunchService
             {
                 // Reads the flag back after patching and logs the real on-disk state, not the
                 // requested one.
-                bool was = PeUtil.IsLargeAddressAware(exePath);
+                bool isLargeAddressAware = PeUtil.IsLargeAddressAware(exePath);
                 var logs = Helpers.AppPaths.LogsDir;
                 try { Directory.CreateDirectory(logs); } catch { }
 
                 var logFile = Path.Combine(logs, "launcher.log");
                 var ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                File.AppendAllText(logFile, $"[{ts}] LAA={was} on {Path.GetFileName(exePath)}{Environment.NewLine}");
+                File.AppendAllText(logFile, $"[{ts}] LAA={isLargeAddressAware} on {Path.GetFileName(exePath)}{Environment.NewLine}");
             }
             catch { }
         }

@@ -247,12 +247,12 @@ namespace EvlaTra.Launcher.Views
                 }
 
                 // User (deletable)
-                foreach (var dev in BackgroundResolver.EnumerateUsers())
+                foreach (var name in BackgroundResolver.EnumerateUsers())
                 {
-                    var id = $"user:{dev}";
+                    var id = $"user:{name}";
                     var path = BackgroundResolver.MapIdToPath(id);
                     if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) continue;
-                    BackgroundTileGrid.Children.Add(MakeTile(id, dev, path));
+                    BackgroundTileGrid.Children.Add(MakeTile(id, name, path));
                 }
             }
             catch { /* ignore */ }
@@ -593,9 +593,9 @@ namespace EvlaTra.Launcher.Views
             var g = _cfg.Theme?.Global;
 
             // Defaults if nothing is saved yet
-            var rgb01 = g?.AccentColorRgb ?? "#0A1018";
-            double accentA01 = g?.AccentOpacity ?? 0.82;
-            double alpha = g?.Opacity ?? 0.82; // panel
+            var rgb = g?.AccentColorRgb ?? "#0A1018";
+            double accentOpacity = g?.AccentOpacity ?? 0.82;
+            double panelOpacity = g?.Opacity ?? 0.82;
             bool blur = g?.BlurEnabled ?? false;
             double blurAmt = g?.BlurAmount ?? 12.0;
 
@@ -606,18 +606,18 @@ namespace EvlaTra.Launcher.Views
             {
                 if (_cfg.Theme?.PerServer != null && _cfg.Theme.PerServer.TryGetValue(_activeServerId, out var per))
                 {
-                    if (!string.IsNullOrWhiteSpace(per.AccentColorRgb)) rgb01 = per.AccentColorRgb;
-                    if (per.AccentOpacity.HasValue) accentA01 = per.AccentOpacity.Value;
+                    if (!string.IsNullOrWhiteSpace(per.AccentColorRgb)) rgb = per.AccentColorRgb;
+                    if (per.AccentOpacity.HasValue) accentOpacity = per.AccentOpacity.Value;
 
                     // legacy compat
                     if (!string.IsNullOrWhiteSpace(per.AccentColor))
                     {
                         var (A, R, G, B) = ParseArgbHex(per.AccentColor);
-                        rgb01 = $"#{R:X2}{G:X2}{B:X2}";
-                        accentA01 = A / 255.0;
+                        rgb = $"#{R:X2}{G:X2}{B:X2}";
+                        accentOpacity = A / 255.0;
                     }
 
-                    if (per.Opacity.HasValue) alpha = per.Opacity.Value;
+                    if (per.Opacity.HasValue) panelOpacity = per.Opacity.Value;
                     if (per.BlurEnabled.HasValue) blur = per.BlurEnabled.Value;
                     if (per.BlurAmount.HasValue) blurAmt = per.BlurAmount.Value;
                 }
@@ -631,12 +631,12 @@ namespace EvlaTra.Launcher.Views
             try
             {
                 // Compose visible hex by combining current RGB + alpha(0..255)
-                AccentColorPicker.Text = ComposeArgbHex(rgb01, accentA01);
+                AccentColorPicker.Text = ComposeArgbHex(rgb, accentOpacity);
                 // 0.82 * 255 = 209.1, which rounds to 209. The slider stores whole bytes.
-                AccentAlphaSlider.Value = (int)Math.Round(accentA01 * 255);
+                AccentAlphaSlider.Value = (int)Math.Round(accentOpacity * 255);
                 AccentAlphaValue.Text = ((int)AccentAlphaSlider.Value).ToString();
 
-                PanelOpacitySlider.Value = Math.Max(0.30, Math.Min(0.95, alpha));
+                PanelOpacitySlider.Value = Math.Max(0.30, Math.Min(0.95, panelOpacity));
                 OpacityValueText.Text = PanelOpacitySlider.Value.ToString("0.00");
 
                 EnableBlurCheck.IsChecked = blur;
@@ -645,7 +645,7 @@ namespace EvlaTra.Launcher.Views
 
                 // This runs while saves are suspended, so selecting or clearing the preset here
                 // does not write the config.
-                SelectAccentPresetByRgb(rgb01);
+                SelectAccentPresetByRgb(rgb);
             }
             finally
             {
@@ -677,10 +677,10 @@ namespace EvlaTra.Launcher.Views
                 string rgb = $"#{R:X2}{G:X2}{B:X2}";
                 // A / 255.0 maps the byte to 0..1. For example, 209 gives about 0.82. The clamp
                 // only matters if the parsed byte falls outside 0..255.
-                double accentA01 = Math.Max(0.0, Math.Min(1.0, A / 255.0));
+                double accentOpacity = Math.Max(0.0, Math.Min(1.0, A / 255.0));
 
                 // Panel
-                double alpha = Math.Max(0.30, Math.Min(0.95, PanelOpacitySlider.Value));
+                double panelOpacity = Math.Max(0.30, Math.Min(0.95, PanelOpacitySlider.Value));
                 bool blur = EnableBlurCheck.IsChecked ?? false;
                 double blurAmt = Math.Max(0.0, Math.Min(40.0, BlurStrengthSlider.Value));
 
@@ -690,13 +690,13 @@ namespace EvlaTra.Launcher.Views
                         _cfg.Theme.PerServer[_activeServerId] = per = new PerServerTheme();
 
                     per.AccentColorRgb = rgb;
-                    per.AccentOpacity = accentA01;
+                    per.AccentOpacity = accentOpacity;
                     // AccentColor is written alongside AccentColorRgb and AccentOpacity as the
                     // combined "#AARRGGBB" form. LoadAppearanceIntoUi lets it override the split
                     // fields, so all three must stay in sync.
-                    per.AccentColor = ComposeArgbHex(rgb, accentA01); // legacy
+                    per.AccentColor = ComposeArgbHex(rgb, accentOpacity); // legacy
 
-                    per.Opacity = alpha;
+                    per.Opacity = panelOpacity;
                     per.BlurEnabled = blur;
                     per.BlurBackgroundOnly = true;
                     per.BlurAmount = blurAmt;
@@ -704,10 +704,10 @@ namespace EvlaTra.Launcher.Views
                 else
                 {
                     _cfg.Theme.Global.AccentColorRgb = rgb;
-                    _cfg.Theme.Global.AccentOpacity = accentA01;
-                    _cfg.Theme.Global.AccentColor = ComposeArgbHex(rgb, accentA01);
+                    _cfg.Theme.Global.AccentOpacity = accentOpacity;
+                    _cfg.Theme.Global.AccentColor = ComposeArgbHex(rgb, accentOpacity);
 
-                    _cfg.Theme.Global.Opacity = alpha;
+                    _cfg.Theme.Global.Opacity = panelOpacity;
                     _cfg.Theme.Global.BlurEnabled = blur;
                     _cfg.Theme.Global.BlurBackgroundOnly = true;
                     _cfg.Theme.Global.BlurAmount = blurAmt;
@@ -771,10 +771,10 @@ namespace EvlaTra.Launcher.Views
             _cfg.Theme.ApplyToAll = applyAll;
 
             const string rgb = "#0A1018";
-            const double accentA01 = 0.82; // accent overlay alpha (0..1)
-            const double panelOpacity01 = 0.82; // panel opacity (0.30..0.95)
+            const double accentOpacity = 0.82; // accent overlay alpha (0..1)
+            const double panelOpacity = 0.82; // panel opacity (0.30..0.95)
 
-            string composed = ComposeArgbHex(rgb, accentA01);
+            string composed = ComposeArgbHex(rgb, accentOpacity);
 
             if (!applyAll)
             {
@@ -783,13 +783,13 @@ namespace EvlaTra.Launcher.Views
 
                 // new fields
                 per.AccentColorRgb = rgb;
-                per.AccentOpacity = accentA01;
+                per.AccentOpacity = accentOpacity;
 
                 // legacy compat (keep both in sync)
                 per.AccentColor = composed;
 
                 // panel
-                per.Opacity = panelOpacity01;
+                per.Opacity = panelOpacity;
                 per.BlurEnabled = false;
                 per.BlurBackgroundOnly = true;
                 per.BlurAmount = 12.0;
@@ -802,10 +802,10 @@ namespace EvlaTra.Launcher.Views
                 _cfg.Theme.Global = new GlobalTheme
                 {
                     AccentColorRgb = rgb,
-                    AccentOpacity = accentA01,
+                    AccentOpacity = accentOpacity,
                     AccentColor = composed,
 
-                    Opacity = panelOpacity01,
+                    Opacity = panelOpacity,
                     BlurEnabled = false,
                     BlurBackgroundOnly = true,
                     BlurAmount = 12.0
