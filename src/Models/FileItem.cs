@@ -338,7 +338,7 @@ public class UiConfig
 
         private static List<string> DefaultLoginCfgFilesForType(string type)
         {
-            // PREU -> swgemu_login.cfg + swgemu.cfg
+            // PreCU -> swgemu_login.cfg + swgemu.cfg
             // NGE  -> login.cfg
             return type.Equals("NGE", StringComparison.OrdinalIgnoreCase)
                 ? new List<string> { "login.cfg" }

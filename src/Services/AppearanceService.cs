@@ -192,7 +192,6 @@ namespace EvlaTra.Launcher.Services
         }
     }
 
-    // VisualTreeUtil (top-level, non-nested)
     internal static class VisualTreeUtil
     {
         /// <summary>

@@ -23,7 +23,7 @@ namespace EvlaTra.Launcher.Services
         private static string BuiltinDir =>
             Path.Combine(BaseDir, "Assets", "Backgrounds", "builtin");
 
-        // NEW user backgrounds live next to the launcher under Data\Backgrounds\user
+        // User backgrounds live next to the launcher under Data\Backgrounds\user
         private static string UserDir =>
             Path.Combine(BaseDir, "Data", "Backgrounds", "user");
 
@@ -59,7 +59,7 @@ namespace EvlaTra.Launcher.Services
             {
                 // If the new folder cannot be created the whole listing returns empty, but a
                 // legacy folder failure is ignored.
-                Directory.CreateDirectory(UserDir); // NEW
+                Directory.CreateDirectory(UserDir);
                 try { Directory.CreateDirectory(LegacyUserDir); } catch { /* legacy optional */ }
 
                 // pull from both (new + legacy), dedupe case-insensitively

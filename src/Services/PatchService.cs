@@ -22,7 +22,7 @@ namespace EvlaTra.Launcher.Services;
             if (low.Contains("nge"))
                 return "SwgClient_r.exe";
 
-            // Default to PREU
+            // Default to Pre-CU
             return "SWGEmu.exe";
         }
         /// <summary>

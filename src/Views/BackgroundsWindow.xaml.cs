@@ -927,7 +927,6 @@ namespace EvlaTra.Launcher.Views
             return "0E0E10"; // fallback
         }
 
-        // ---
         private static string GetResolverUserFolder()
         {
             // The user folder is looked up by reflection under several candidate names, checking a
