@@ -386,7 +386,7 @@ namespace EvlaTra.Launcher.Services
                         }
                         else if (it.Size is > 0)
                         {
-                            needsUpdate = new FileInfo(localPath).Length != (long)it.Size;
+                            needsUpdate = new FileInfo(localPath).Length != it.Size;
                         }
                         else
                         {
@@ -441,7 +441,7 @@ namespace EvlaTra.Launcher.Services
                     if (!string.IsNullOrWhiteSpace(it.Sha256) || !string.IsNullOrWhiteSpace(it.Sha1) || !string.IsNullOrWhiteSpace(it.Md5))
                         ok = VerifyHash(stagedPath, it.Sha256, it.Sha1, it.Md5);
                     else if (it.Size is > 0)
-                        ok = new FileInfo(stagedPath).Length == (long)it.Size;
+                        ok = new FileInfo(stagedPath).Length == it.Size;
 
                     if (!ok) throw new InvalidDataException("Validation failed");
 
@@ -568,7 +568,7 @@ namespace EvlaTra.Launcher.Services
                             continue;
                         }
                     }
-                    else if (it.Size is > 0 && new FileInfo(localPath).Length != (long)it.Size)
+                    else if (it.Size is > 0 && new FileInfo(localPath).Length != it.Size)
                     {
                         sizeMismatch++;
                         evalNeeded.Add(new NeededFile
